@@ -10,4 +10,4 @@ export AUTOUPDATE_SQL_PORT=$(python3 -c 'import socket; s = socket.socket(); s.b
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll "$AUTOUPDATE_SQL_PORT" src/autoupdate.sql &
 trap 'kill $!' EXIT
 until (: > "/dev/tcp/127.0.0.1/$AUTOUPDATE_SQL_PORT") 2>/dev/null; do sleep 0.2; done
-mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/Debug/net48/AutoupdateLib.Tests.dll
+mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/Debug/net48/AutoupdateLib.Tests.dll -noshadow
