@@ -5,6 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build tests/AutoupdateLib.Tests.csproj -nologo -v q
+dotnet build example/AutoupdateBeispiel.csproj -nologo -v q
 dotnet build stubs/SqlServer/SqlServer.csproj -nologo -v q
 export AUTOUPDATE_SQL_PORT=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll "$AUTOUPDATE_SQL_PORT" src/autoupdate.sql &
