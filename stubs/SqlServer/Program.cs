@@ -43,11 +43,11 @@ static class Program
         while (true)
         {
             TcpClient client = listener.AcceptTcpClient();
-            new Thread(() => Sitzung(client)) { IsBackground = true }.Start();
+            new Thread(() => Bediene(client)) { IsBackground = true }.Start();
         }
     }
 
-    static void Sitzung(TcpClient client)
+    static void Bediene(TcpClient client)
     {
         Sitzung sitzung = new Sitzung();
         lock (_lock)
