@@ -170,15 +170,13 @@ static class Program
         byte type = r.ReadByte();
         switch (type)
         {
-            case 0x26: case 0x68: case 0x6F: case 0x6D:     // INTN, BITN, DATETIMEN, FLTN
+            case 0x26: case 0x68: case 0x6F:                // INTN, BITN, DATETIMEN
                 r.ReadByte();
                 int len = r.ReadByte();
                 if (len == 0)
                     return null;
                 if (type == 0x68)
                     return r.ReadByte() != 0;
-                if (type == 0x6D)
-                    return len == 8 ? r.ReadDouble() : r.ReadSingle();
                 if (type == 0x6F)
                     return DT_BASIS.AddDays(r.ReadInt32()).AddMilliseconds(Math.Round(r.ReadUInt32() * 10 / 3.0));
                 return len == 1 ? r.ReadByte() : len == 2 ? r.ReadInt16() : len == 4 ? r.ReadInt32() : r.ReadInt64();
@@ -275,17 +273,14 @@ static class Program
         for (int i = 0; i < typen.Length; i++)
         {
             string strTyp = reader.GetDataTypeName(i).ToLowerInvariant();
-            typen[i] = strTyp.Contains("bit") ? 'b' : strTyp.Contains("date") ? 'd' : strTyp.Contains("bigint") ? 'l' : strTyp.Contains("int") ? 'i'
-                     : strTyp.Contains("real") || strTyp.Contains("float") ? 'f' : 's';
+            typen[i] = strTyp.Contains("bit") ? 'b' : strTyp.Contains("date") ? 'd' : strTyp.Contains("int") ? 'i' : 's';
             w.Write(0);
             w.Write((ushort)1);     // nullable
             switch (typen[i])
             {
                 case 'b': w.Write(new byte[] { 0x68, 1 }); break;
                 case 'd': w.Write(new byte[] { 0x6F, 8 }); break;
-                case 'l': w.Write(new byte[] { 0x26, 8 }); break;
                 case 'i': w.Write(new byte[] { 0x26, 4 }); break;
-                case 'f': w.Write(new byte[] { 0x6D, 8 }); break;
                 default: w.Write((byte)0xE7); w.Write((ushort)0xFFFF); w.Write(COLLATION); break;
             }
             BVarChar(w, reader.GetName(i));
@@ -307,9 +302,7 @@ static class Program
                 switch (typen[i])
                 {
                     case 'b': w.Write((byte)1); w.Write((byte)(Convert.ToInt64(wert) != 0 ? 1 : 0)); break;
-                    case 'l': w.Write((byte)8); w.Write(Convert.ToInt64(wert)); break;
                     case 'i': w.Write((byte)4); w.Write(Convert.ToInt32(wert)); break;
-                    case 'f': w.Write((byte)8); w.Write(Convert.ToDouble(wert)); break;
                     case 'd':
                         DateTime dt = Convert.ToDateTime(wert, CultureInfo.InvariantCulture);
                         w.Write((byte)8);
