@@ -730,8 +730,8 @@ public class AutoupdateLib
         string strServer = "";
         string strDatabase = "";
 
-        _sDbInstallationsUser = "sostatsql";
-        _sDbPassword = "<DB_PASSWORD>";
+        _sDbInstallationsUser = RegistryHelper.GetDbInstallationsUser(_application);
+        _sDbPassword = RegistryHelper.GetDbPassword(_application);
 
         try
         {

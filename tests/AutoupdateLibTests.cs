@@ -1,8 +1,10 @@
 using System;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Xml;
@@ -17,6 +19,10 @@ public class AutoupdateLibTests
         Assert.Equal(TestUmgebung.strDataDir, lib.LocalInstallationsverzeichnis);
         Assert.Equal(TestUmgebung.strCommonDir, lib.CommonInstallationsverzeichnis);
         Assert.Equal(TestUmgebung.strDataDir + @"\Autoupdate.log", lib.LogPath);
+        // ohne Integrated Security die SQL-Anmeldung aus der Registry (LocalMachine)
+        SqlConnectionStringBuilder sslConnectionString = new SqlConnectionStringBuilder((string)typeof(AutoupdateLib).GetField("_sSqlConnectionString", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lib));
+        Assert.Equal("autoupdate_test", sslConnectionString.UserID);
+        Assert.Equal("Test-Passwort", sslConnectionString.Password);
     }
 
     [Fact]

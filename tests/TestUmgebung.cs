@@ -24,6 +24,8 @@ static class TestUmgebung
             SetValue(Registry.LocalMachine, strApplication, "GemeinsameDaten", strCommonDir);
         }
         SetValue(Registry.CurrentUser, @"SOSTAT\LoginDlg", "connection_string", strConnectionString);
+        SetValue(Registry.LocalMachine, "SOSTAT", "DbInstallationsUser", "autoupdate_test");
+        SetValue(Registry.LocalMachine, "SOSTAT", "DbPassword", "Test-Passwort");
         SetValue(Registry.CurrentUser, "SOSTAT", "Sprache", 2);
         SetValue(Registry.CurrentUser, "SOSTAT", "AutoupdateAktiv", 1);
         using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\PlausEx\LoginDlg"))

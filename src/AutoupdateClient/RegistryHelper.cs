@@ -20,6 +20,16 @@ namespace AutoupdateClient
             return GetValue(Registry.LocalMachine, GetApplicationKey(application), "GemeinsameDaten");
         }
 
+        public static string GetDbInstallationsUser(AutoupdateLib.eApplication application)
+        {
+            return GetValue(Registry.LocalMachine, GetApplicationKey(application), "DbInstallationsUser");
+        }
+
+        public static string GetDbPassword(AutoupdateLib.eApplication application)
+        {
+            return GetValue(Registry.LocalMachine, GetApplicationKey(application), "DbPassword");
+        }
+
         public static string GetAutoupdateProgramDir(AutoupdateLib.eApplication application)
         {
             return GetValue(Registry.CurrentUser, GetApplicationKey(application) + @"\Allgemein", "PGM");
