@@ -486,14 +486,14 @@ public class AutoupdateLib
             }
             // Result
             if (bResult)
-                strResult = "<DownloadUpdate><status>" + Convert.ToInt32(eAutoupdatestatus.DownloadErfolgreich).ToString() + "</status><updatePath>" + strDestinationPath + "</updatePath><error/></DownloadUpdate>";
+                strResult = "<DownloadUpdate><status>" + Convert.ToInt32(eAutoupdatestatus.DownloadErfolgreich).ToString() + "</status><updatePath>" + SecurityElement.Escape(strDestinationPath) + "</updatePath><error/></DownloadUpdate>";
             else
-                strResult = "<DownloadUpdate><status>" + Convert.ToInt32(eAutoupdatestatus.DownloadNichtErfolgreich).ToString() + "</status><updatePath/><error>" + strError + "</error></DownloadUpdate>";
+                strResult = "<DownloadUpdate><status>" + Convert.ToInt32(eAutoupdatestatus.DownloadNichtErfolgreich).ToString() + "</status><updatePath/><error>" + SecurityElement.Escape(strError) + "</error></DownloadUpdate>";
         }
         catch(Exception e)
         {
             strError = e.Message;
-            strResult = "<DownloadUpdate><status>" + Convert.ToInt32(eAutoupdatestatus.DownloadNichtErfolgreich).ToString() + "</status><updatePath/><error>" + strError + "</error></DownloadUpdate>";
+            strResult = "<DownloadUpdate><status>" + Convert.ToInt32(eAutoupdatestatus.DownloadNichtErfolgreich).ToString() + "</status><updatePath/><error>" + SecurityElement.Escape(strError) + "</error></DownloadUpdate>";
         }
 
         return strResult;
@@ -665,15 +665,15 @@ public class AutoupdateLib
         XmlNode node1 = null;
         XmlNode node2 = null;
 
-        strArguments =  "<setupFile>" + pstrSetupFile + "</setupFile>" +
+        strArguments =  "<setupFile>" + SecurityElement.Escape(pstrSetupFile) + "</setupFile>" +
                         "<version>" + pstrVersion + "</version>" +
                         "<updateArt>" + Convert.ToInt32(_updateart).ToString() + "</updateArt>" +
                         "<updateVersion>" + pstrUpdateVersion + "</updateVersion>" +
-                        "<downloadURL>" + pstrDownloadURL + "</downloadURL>" +
+                        "<downloadURL>" + SecurityElement.Escape(pstrDownloadURL) + "</downloadURL>" +
                         "<activeDownload>" + piActiveDownload.ToString() + "</activeDownload>" +
                         "<sozialleistungstraegerId>" + piSozialleistungstraegerId.ToString() + "</sozialleistungstraegerId>" +
-                        "<localAutoupdateDataDir>" + _sCurrentUserAutoupdateDataDir + "</localAutoupdateDataDir>" +
-                        "<connectionString>" + RegistryHelper.GetConnectionString(_application) + "</connectionString>" +
+                        "<localAutoupdateDataDir>" + SecurityElement.Escape(_sCurrentUserAutoupdateDataDir) + "</localAutoupdateDataDir>" +
+                        "<connectionString>" + SecurityElement.Escape(RegistryHelper.GetConnectionString(_application)) + "</connectionString>" +
                         "<language>" + _iLanguage.ToString() + "</language>";
 
         strResult = ServiceHelper.ProcessAutoupdateServiceRequest(_application, "InstallUpdate", strArguments);
