@@ -372,18 +372,18 @@ public class AutoupdateLib
     {
         bool bResult = false;
 
-        using (SqlConnection sslConnection = new SqlConnection(_sSqlConnectionString))
+        using (SqlConnection sqlConnection = new SqlConnection(_sSqlConnectionString))
         {
-            SqlConnectionStringBuilder sslConnectionString = new SqlConnectionStringBuilder(_sSqlConnectionString);
+            SqlConnectionStringBuilder sqlConnectionString = new SqlConnectionStringBuilder(_sSqlConnectionString);
 
-            SqlCommand sslCommand = new SqlCommand("SELECT count(*) FROM master..sysprocesses WHERE dbid > 0 and db_name(dbid) = @DBName and spid != @@spid and status != 'background' and status != 'sleeping'", sslConnection);
-            sslCommand.Parameters.Add("@DBName", SqlDbType.VarChar);
-            sslCommand.Parameters["@DBName"].Value = sslConnection.Database;
+            SqlCommand sqlCommand = new SqlCommand("SELECT count(*) FROM master..sysprocesses WHERE dbid > 0 and db_name(dbid) = @DBName and spid != @@spid and status != 'background' and status != 'sleeping'", sqlConnection);
+            sqlCommand.Parameters.Add("@DBName", SqlDbType.VarChar);
+            sqlCommand.Parameters["@DBName"].Value = sqlConnection.Database;
 
             try
             {
-                sslConnection.Open();
-                bResult = Convert.ToInt32(sslCommand.ExecuteScalar()) == 0;
+                sqlConnection.Open();
+                bResult = Convert.ToInt32(sqlCommand.ExecuteScalar()) == 0;
             }
             catch (Exception)
             {
@@ -692,29 +692,29 @@ public class AutoupdateLib
     {
         bool bResult = false;
 
-        using (SqlConnection sslConnection = new SqlConnection(_sSqlConnectionString))
+        using (SqlConnection sqlConnection = new SqlConnection(_sSqlConnectionString))
         {
-            SqlConnectionStringBuilder sslConnectionString = new SqlConnectionStringBuilder(_sSqlConnectionString);
+            SqlConnectionStringBuilder sqlConnectionString = new SqlConnectionStringBuilder(_sSqlConnectionString);
 
-            SqlCommand sslCommand = new SqlCommand("INSERT INTO autoupdate_log (timestamp, sltr_id, identifikation, kommunikation, download, applikation, updateart, version_alt, version_neu, status_id, fehlermeldung, installation, sendfeedback) " +
-                                                   "VALUES (GetDate(), @iSozialleistungstraegerId, @sIdentifikation, @sKommunikation, @sDownload, @sApplication, @sUpdateart, @sVersionAlt, @sVersionNeu, @iStatus, @sFehlermeldung, @bInstallation, @bSendFeedback)", sslConnection);
-            sslCommand.Parameters.AddWithValue("@iSozialleistungstraegerId", pintSozialleistungstraegerId);
-            sslCommand.Parameters.AddWithValue("@sIdentifikation", pstrIdentifikation);
-            sslCommand.Parameters.AddWithValue("@sKommunikation", pstrKommunikation);
-            sslCommand.Parameters.AddWithValue("@sDownload", pstrDownload);
-            sslCommand.Parameters.AddWithValue("@sApplication", _application.ToString());
-            sslCommand.Parameters.AddWithValue("@sUpdateart", _updateart.ToString());
-            sslCommand.Parameters.AddWithValue("@sVersionAlt", pstrVersion);
-            sslCommand.Parameters.AddWithValue("@sVersionNeu", pstrUpdateVersion);
-            sslCommand.Parameters.AddWithValue("@iStatus", pintAutoupdateStatus);
-            sslCommand.Parameters.AddWithValue("@sFehlermeldung", pstrFehlermeldung);
-            sslCommand.Parameters.AddWithValue("@bInstallation", pbInstallationAbgeschlossen);
-            sslCommand.Parameters.AddWithValue("@bSendFeedback", pbSendFeedback);
+            SqlCommand sqlCommand = new SqlCommand("INSERT INTO autoupdate_log (timestamp, sltr_id, identifikation, kommunikation, download, applikation, updateart, version_alt, version_neu, status_id, fehlermeldung, installation, sendfeedback) " +
+                                                   "VALUES (GetDate(), @iSozialleistungstraegerId, @sIdentifikation, @sKommunikation, @sDownload, @sApplication, @sUpdateart, @sVersionAlt, @sVersionNeu, @iStatus, @sFehlermeldung, @bInstallation, @bSendFeedback)", sqlConnection);
+            sqlCommand.Parameters.AddWithValue("@iSozialleistungstraegerId", pintSozialleistungstraegerId);
+            sqlCommand.Parameters.AddWithValue("@sIdentifikation", pstrIdentifikation);
+            sqlCommand.Parameters.AddWithValue("@sKommunikation", pstrKommunikation);
+            sqlCommand.Parameters.AddWithValue("@sDownload", pstrDownload);
+            sqlCommand.Parameters.AddWithValue("@sApplication", _application.ToString());
+            sqlCommand.Parameters.AddWithValue("@sUpdateart", _updateart.ToString());
+            sqlCommand.Parameters.AddWithValue("@sVersionAlt", pstrVersion);
+            sqlCommand.Parameters.AddWithValue("@sVersionNeu", pstrUpdateVersion);
+            sqlCommand.Parameters.AddWithValue("@iStatus", pintAutoupdateStatus);
+            sqlCommand.Parameters.AddWithValue("@sFehlermeldung", pstrFehlermeldung);
+            sqlCommand.Parameters.AddWithValue("@bInstallation", pbInstallationAbgeschlossen);
+            sqlCommand.Parameters.AddWithValue("@bSendFeedback", pbSendFeedback);
 
             try
             {
-                sslConnection.Open();
-                bResult = sslCommand.ExecuteNonQuery() == 1;
+                sqlConnection.Open();
+                bResult = sqlCommand.ExecuteNonQuery() == 1;
             }
             catch (Exception)
             {
@@ -735,19 +735,19 @@ public class AutoupdateLib
 
         try
         {
-            SqlConnectionStringBuilder sslConnectionString = new SqlConnectionStringBuilder();
-            sslConnectionString.ConnectionString = psConnectionString;
+            SqlConnectionStringBuilder sqlConnectionString = new SqlConnectionStringBuilder();
+            sqlConnectionString.ConnectionString = psConnectionString;
 
             if (!Environment.UserInteractive)
-                sslConnectionString.IntegratedSecurity = false;
+                sqlConnectionString.IntegratedSecurity = false;
 
-            if (!sslConnectionString.IntegratedSecurity)
+            if (!sqlConnectionString.IntegratedSecurity)
             {
-                sslConnectionString.UserID = _sDbInstallationsUser;
-                sslConnectionString.Password = _sDbPassword;
+                sqlConnectionString.UserID = _sDbInstallationsUser;
+                sqlConnectionString.Password = _sDbPassword;
             }
-            sslConnectionString.ApplicationName = "AutoupdateConsole (" + _application.ToString() + ")";
-            strResult = sslConnectionString.ConnectionString;
+            sqlConnectionString.ApplicationName = "AutoupdateConsole (" + _application.ToString() + ")";
+            strResult = sqlConnectionString.ConnectionString;
         }
         catch (Exception e)
         {

@@ -20,9 +20,9 @@ public class AutoupdateLibTests
         Assert.Equal(TestUmgebung.strCommonDir, lib.CommonInstallationsverzeichnis);
         Assert.Equal(TestUmgebung.strDataDir + @"\Autoupdate.log", lib.LogPath);
         // ohne Integrated Security die SQL-Anmeldung aus der Registry (LocalMachine)
-        SqlConnectionStringBuilder sslConnectionString = new SqlConnectionStringBuilder((string)typeof(AutoupdateLib).GetField("_sSqlConnectionString", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lib));
-        Assert.Equal("autoupdate_test", sslConnectionString.UserID);
-        Assert.Equal("Test-Passwort", sslConnectionString.Password);
+        SqlConnectionStringBuilder sqlConnectionString = new SqlConnectionStringBuilder((string)typeof(AutoupdateLib).GetField("_sSqlConnectionString", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lib));
+        Assert.Equal("autoupdate_test", sqlConnectionString.UserID);
+        Assert.Equal("Test-Passwort", sqlConnectionString.Password);
     }
 
     [Fact]

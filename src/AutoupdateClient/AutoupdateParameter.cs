@@ -40,14 +40,14 @@ namespace AutoupdateClient
         {
             bool bResult = false;
 
-            using (SqlConnection sslConnection = new SqlConnection(_sSqlConnectionString))
+            using (SqlConnection sqlConnection = new SqlConnection(_sSqlConnectionString))
             {
-                SqlCommand sslCommand = new SqlCommand("SELECT " + SQL_COLUMNS + " FROM autoupdate_parameter WHERE applikation = @sApplication AND updateart = @sUpdateart", sslConnection);
-                sslCommand.Parameters.AddWithValue("@sApplication", _application.ToString());
-                sslCommand.Parameters.AddWithValue("@sUpdateart", _updateart.ToString());
+                SqlCommand sqlCommand = new SqlCommand("SELECT " + SQL_COLUMNS + " FROM autoupdate_parameter WHERE applikation = @sApplication AND updateart = @sUpdateart", sqlConnection);
+                sqlCommand.Parameters.AddWithValue("@sApplication", _application.ToString());
+                sqlCommand.Parameters.AddWithValue("@sUpdateart", _updateart.ToString());
 
-                sslConnection.Open();
-                using (SqlDataReader sdrReader = sslCommand.ExecuteReader())
+                sqlConnection.Open();
+                using (SqlDataReader sdrReader = sqlCommand.ExecuteReader())
                 {
                     bResult = sdrReader.Read();
                     if (bResult)
@@ -72,32 +72,32 @@ namespace AutoupdateClient
         {
             bool bResult = false;
 
-            using (SqlConnection sslConnection = new SqlConnection(_sSqlConnectionString))
+            using (SqlConnection sqlConnection = new SqlConnection(_sSqlConnectionString))
             {
-                SqlCommand sslCommand = new SqlCommand("UPDATE autoupdate_parameter SET download_version = @sDownloadVersion, install_version = @sInstallVersion, installation_aktiv = @bInstallationAktiv, installation_aktiv_seit = @dtInstallationAktivSeit, " +
+                SqlCommand sqlCommand = new SqlCommand("UPDATE autoupdate_parameter SET download_version = @sDownloadVersion, install_version = @sInstallVersion, installation_aktiv = @bInstallationAktiv, installation_aktiv_seit = @dtInstallationAktivSeit, " +
                                                        "automatischer_update = @bAutomatischerUpdate, automatische_installation = @bAutomatischeInstallation, periodizitaet = @iPeriodizitaet, status = @iStatus, letzter_update = @dtLetzterUpdate, letzter_autoupdate = @dtLetzterAutoupdate " +
-                                                       "WHERE applikation = @sApplication AND updateart = @sUpdateart", sslConnection);
-                sslCommand.Parameters.AddWithValue("@sApplication", _application.ToString());
-                sslCommand.Parameters.AddWithValue("@sUpdateart", _updateart.ToString());
-                sslCommand.Parameters.AddWithValue("@sDownloadVersion", DownloadVersion);
-                sslCommand.Parameters.AddWithValue("@sInstallVersion", InstallVersion);
-                sslCommand.Parameters.AddWithValue("@bInstallationAktiv", InstallationAktiv);
-                sslCommand.Parameters.Add("@dtInstallationAktivSeit", SqlDbType.DateTime).Value = GetDbDateTime(InstallationAktivSeit);
-                sslCommand.Parameters.AddWithValue("@bAutomatischerUpdate", AutomatischerUpdate);
-                sslCommand.Parameters.AddWithValue("@bAutomatischeInstallation", AutomatischeInstallation);
-                sslCommand.Parameters.AddWithValue("@iPeriodizitaet", Periodizitaet);
-                sslCommand.Parameters.AddWithValue("@iStatus", Status);
-                sslCommand.Parameters.Add("@dtLetzterUpdate", SqlDbType.DateTime).Value = GetDbDateTime(LetzterUpdate);
-                sslCommand.Parameters.Add("@dtLetzterAutoupdate", SqlDbType.DateTime).Value = GetDbDateTime(LetzterAutoupdate);
+                                                       "WHERE applikation = @sApplication AND updateart = @sUpdateart", sqlConnection);
+                sqlCommand.Parameters.AddWithValue("@sApplication", _application.ToString());
+                sqlCommand.Parameters.AddWithValue("@sUpdateart", _updateart.ToString());
+                sqlCommand.Parameters.AddWithValue("@sDownloadVersion", DownloadVersion);
+                sqlCommand.Parameters.AddWithValue("@sInstallVersion", InstallVersion);
+                sqlCommand.Parameters.AddWithValue("@bInstallationAktiv", InstallationAktiv);
+                sqlCommand.Parameters.Add("@dtInstallationAktivSeit", SqlDbType.DateTime).Value = GetDbDateTime(InstallationAktivSeit);
+                sqlCommand.Parameters.AddWithValue("@bAutomatischerUpdate", AutomatischerUpdate);
+                sqlCommand.Parameters.AddWithValue("@bAutomatischeInstallation", AutomatischeInstallation);
+                sqlCommand.Parameters.AddWithValue("@iPeriodizitaet", Periodizitaet);
+                sqlCommand.Parameters.AddWithValue("@iStatus", Status);
+                sqlCommand.Parameters.Add("@dtLetzterUpdate", SqlDbType.DateTime).Value = GetDbDateTime(LetzterUpdate);
+                sqlCommand.Parameters.Add("@dtLetzterAutoupdate", SqlDbType.DateTime).Value = GetDbDateTime(LetzterAutoupdate);
 
-                sslConnection.Open();
-                bResult = sslCommand.ExecuteNonQuery() == 1;
+                sqlConnection.Open();
+                bResult = sqlCommand.ExecuteNonQuery() == 1;
                 if (!bResult)
                 {
                     // Noch keine Zeile => anlegen
-                    sslCommand.CommandText = "INSERT INTO autoupdate_parameter (applikation, updateart, " + SQL_COLUMNS + ") " +
+                    sqlCommand.CommandText = "INSERT INTO autoupdate_parameter (applikation, updateart, " + SQL_COLUMNS + ") " +
                                              "VALUES (@sApplication, @sUpdateart, @sDownloadVersion, @sInstallVersion, @bInstallationAktiv, @dtInstallationAktivSeit, @bAutomatischerUpdate, @bAutomatischeInstallation, @iPeriodizitaet, @iStatus, @dtLetzterUpdate, @dtLetzterAutoupdate)";
-                    bResult = sslCommand.ExecuteNonQuery() == 1;
+                    bResult = sqlCommand.ExecuteNonQuery() == 1;
                 }
             }
             return bResult;
