@@ -374,8 +374,6 @@ public class AutoupdateLib
 
         using (SqlConnection sqlConnection = new SqlConnection(_sSqlConnectionString))
         {
-            SqlConnectionStringBuilder sqlConnectionString = new SqlConnectionStringBuilder(_sSqlConnectionString);
-
             SqlCommand sqlCommand = new SqlCommand("SELECT count(*) FROM master..sysprocesses WHERE dbid > 0 and db_name(dbid) = @DBName and spid != @@spid and status != 'background' and status != 'sleeping'", sqlConnection);
             sqlCommand.Parameters.Add("@DBName", SqlDbType.VarChar);
             sqlCommand.Parameters["@DBName"].Value = sqlConnection.Database;
@@ -694,8 +692,6 @@ public class AutoupdateLib
 
         using (SqlConnection sqlConnection = new SqlConnection(_sSqlConnectionString))
         {
-            SqlConnectionStringBuilder sqlConnectionString = new SqlConnectionStringBuilder(_sSqlConnectionString);
-
             SqlCommand sqlCommand = new SqlCommand("INSERT INTO autoupdate_log (timestamp, sltr_id, identifikation, kommunikation, download, applikation, updateart, version_alt, version_neu, status_id, fehlermeldung, installation, sendfeedback) " +
                                                    "VALUES (GetDate(), @iSozialleistungstraegerId, @sIdentifikation, @sKommunikation, @sDownload, @sApplication, @sUpdateart, @sVersionAlt, @sVersionNeu, @iStatus, @sFehlermeldung, @bInstallation, @bSendFeedback)", sqlConnection);
             sqlCommand.Parameters.AddWithValue("@iSozialleistungstraegerId", pintSozialleistungstraegerId);
