@@ -397,7 +397,6 @@ public class AutoupdateLib
         string strModuleNameOnly = null;
         string strAlternativeName = null;
 
-        bResult = false;
         try
         {
             switch(_application)
@@ -513,7 +512,6 @@ public class AutoupdateLib
         HttpWebResponse objResponse = null;
         Stream objStream = null;
 
-        result = false;
         try
         {
             ServicePointManager.ServerCertificateValidationCallback = RemoteCertificateValidationCallback;
@@ -558,7 +556,6 @@ public class AutoupdateLib
         FtpWebResponse objResponse = null;
         FtpWebRequest objRequest = null;
 
-        result = false;
         try
         {
             ServicePointManager.ServerCertificateValidationCallback = RemoteCertificateValidationCallback;
@@ -599,7 +596,6 @@ public class AutoupdateLib
         FileStream objFile = null;
         BinaryWriter objWriter = null;
 
-        bResult = false;
         try
         {
             byte[] bytes = new byte[4097];
