@@ -519,7 +519,7 @@ public class AutoupdateLib
             if (psUsername.Length > 0)
                 objRequest.Credentials = new NetworkCredential(psUsername, psPassword);
             objResponse = (HttpWebResponse)objRequest.GetResponse();
-            if (objResponse.StatusCode < (HttpStatusCode)300)
+            if (objResponse.StatusCode < HttpStatusCode.MultipleChoices)
             {
                 objStream = objResponse.GetResponseStream();
                 if (objStream == null)
